@@ -29,6 +29,13 @@ namespace CometCrashLauncher {
     }
 
     /// <summary>
+    /// A text box in the dark theme; the bottom margin spaces it from the next field.
+    /// </summary>
+    public static TextBox Box(string t) {
+      return new TextBox { Text = t ?? "", Background = HexToBrush("#16203A"), Foreground = HexToBrush("#EEF4FF"), BorderBrush = HexToBrush("#33466B"), CaretBrush = HexToBrush("#EEF4FF"), Padding = new Thickness(4, 3, 4, 3), Margin = new Thickness(0, 0, 0, 12) };
+    }
+
+    /// <summary>
     /// The left margin spaces buttons placed side by side in a row.
     /// </summary>
     public static Button Btn(string t) {

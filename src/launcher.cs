@@ -178,9 +178,9 @@ namespace CometCrashLauncher {
   {
    copyError=null;
    Dictionary<string,string> stored; try { stored=StoreInputs(inputs,progress); } catch(Exception e){ copyError=e.Message; stored=new Dictionary<string,string>(inputs); }
-   // The firmware entry is never persisted in setup-inputs.json.
-   stored.Remove("firmware");
-   try{SaveInputs(stored);}catch{}
+   // The firmware entry is never persisted in setup-inputs.json, but still goes on to setup.
+   var saved=new Dictionary<string,string>(stored); saved.Remove("firmware");
+   try{SaveInputs(saved);}catch{}
    return stored;
   }
   /// <summary>
