@@ -25,7 +25,7 @@ namespace CometCrashLauncher.Tests {
       Directory.CreateDirectory(Path.Combine(Folder, "api"));
       Directory.CreateDirectory(Path.Combine(Folder, "downloads"));
       string repo = AppDomain.CurrentDomain.BaseDirectory;
-      while (!File.Exists(Path.Combine(repo, "stubs", "release_server.py"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+      while (!File.Exists(Path.Combine(repo, "stubs", "release_server.py"))) repo = Path.GetDirectoryName(repo);
       server = Process.Start(new ProcessStartInfo("python3", Program.Quote(Path.Combine(repo, "stubs", "release_server.py")) + " " + Program.Quote(Folder)) { UseShellExecute = false, RedirectStandardOutput = true });
       var line = server.StandardOutput.ReadLine().Split(' ');
       var cert = new X509Certificate2(line[1]);
@@ -48,7 +48,7 @@ namespace CometCrashLauncher.Tests {
     }
 
     public void Dispose() {
-      Process.GetProcessById(server.Id).Kill();
+      server.Kill();
       WebRequest.DefaultWebProxy = null;
       ServicePointManager.ServerCertificateValidationCallback = null;
       try { Directory.Delete(Folder, true); } catch { }
