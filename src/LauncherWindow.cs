@@ -319,9 +319,10 @@ namespace CometCrashLauncher {
       };
       p.OutputDataReceived += onData;
       p.ErrorDataReceived += onData;
-      // Exited fires off the UI thread. The process and log are disposed there, and the backdrop
-      // reloads because setup may have replaced PIC1.PNG.
-      p.Exited += (a, b) => Dispatcher.BeginInvoke((Action)(() => {
+      // Exited fires off the UI thread and can come before the last output lines; WaitForExit() waits
+      // for them. The process and log are then disposed on the UI thread, and the backdrop reloads
+      // because setup may have replaced PIC1.PNG.
+      p.Exited += (a, b) => { p.WaitForExit(); Dispatcher.BeginInvoke((Action)(() => {
         int code = p.ExitCode;
         p.Dispose();
         writer.Dispose();
@@ -332,7 +333,7 @@ namespace CometCrashLauncher {
         else
           MessageBox.Show(this, "Setup failed (code " + code + "). The log is in " + log + ".",
             "Comet Crash", MessageBoxButton.OK, MessageBoxImage.Error);
-      }));
+      })); };
       try { p.Start(); p.BeginOutputReadLine(); p.BeginErrorReadLine(); }
       catch (Exception e) { writer.Dispose(); SetBusy(false, null); MessageBox.Show(this, e.Message, "Setup failed", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
@@ -419,7 +420,8 @@ namespace CometCrashLauncher {
             "game\\dev_hdd0\\home\\00000001\\savedata.online_backup, and the launcher will try again the next time you start the game." +
             "\n\n" + restoreError, "Comet Crash", MessageBoxButton.OK, MessageBoxImage.Warning);
       };
-      game.Exited += (a, b) => Dispatcher.BeginInvoke((Action)(() => {
+      // WaitForExit() lets the last output lines reach the log before ended disposes it.
+      game.Exited += (a, b) => { ((Process)a).WaitForExit(); Dispatcher.BeginInvoke((Action)(() => {
         // The launched process can exit while a process named CometCrash still runs. Cleanup
         // waits, polling every 1.5 s, until none is left.
         Func<bool> running = () => {
@@ -431,7 +433,7 @@ namespace CometCrashLauncher {
         var wait = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
         wait.Tick += (x, y) => { if (running()) return; wait.Stop(); ended(); };
         wait.Start();
-      }));
+      })); };
       try {
         game.Start();
         game.BeginOutputReadLine();
