@@ -215,8 +215,8 @@ namespace CometCrashLauncher {
       var pending = new List<KeyValuePair<string, Package>>();
       // Only strictly newer versions are offered. The runtime is queued before the launcher, so
       // the launcher's restart comes after the runtime is in place.
-      if (m.runtime != null && CometCrashLauncher.Core.ParseVersion(m.runtime.version) > CometCrashLauncher.Core.ParseVersion(CometCrashLauncher.Core.InstalledVersion("runtime"))) pending.Add(new KeyValuePair<string, Package>("runtime", m.runtime));
-      if (m.launcher != null && CometCrashLauncher.Core.ParseVersion(m.launcher.version) > CometCrashLauncher.Core.ParseVersion(CometCrashLauncher.Core.InstalledVersion("launcher"))) pending.Add(new KeyValuePair<string, Package>("launcher", m.launcher));
+      if (m.runtime != null && Core.ParseVersion(m.runtime.version) > Core.ParseVersion(Core.InstalledVersion("runtime"))) pending.Add(new KeyValuePair<string, Package>("runtime", m.runtime));
+      if (m.launcher != null && Core.ParseVersion(m.launcher.version) > Core.ParseVersion(Core.InstalledVersion("launcher"))) pending.Add(new KeyValuePair<string, Package>("launcher", m.launcher));
       if (pending.Count == 0) {
         if (asked) status.Text = "Everything is up to date.";
         return;

@@ -42,18 +42,18 @@ namespace CometCrashLauncher {
   /// Also matches names with an extension such as "nul.txt", which Windows still treats as a
   /// device.
   /// </summary>
-  private static readonly System.Text.RegularExpressions.Regex Device = new System.Text.RegularExpressions.Regex("^(con|prn|aux|nul|com[1-9]|lpt[1-9])(\\..*)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+  private static readonly Regex Device = new Regex("^(con|prn|aux|nul|com[1-9]|lpt[1-9])(\\..*)?$", RegexOptions.IgnoreCase);
   private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024 };
   /// <summary>
   /// Requires exactly three numeric parts without leading zeros. "1.2" and "01.2.3" are rejected
   /// although System.Version would accept them.
   /// </summary>
-  public static System.Version ParseVersion(string v){ if(v==null || !System.Text.RegularExpressions.Regex.IsMatch(v, @"^(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)$")) throw new InvalidDataException("Invalid release version."); return new System.Version(v); }
+  public static System.Version ParseVersion(string v){ if(v==null || !Regex.IsMatch(v, @"^(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)\.(0|[1-9][0-9]*)$")) throw new InvalidDataException("Invalid release version."); return new System.Version(v); }
   /// <summary>
   /// A null package is allowed: the manifest may omit a component. Size must be 1 byte to 4 GiB
   /// (4294967296).
   /// </summary>
-  public static void ValidatePackage(Package p){ if(p==null)return; ParseVersion(p.version); Uri u; if(!Uri.TryCreate(p.url,UriKind.Absolute,out u) || u.Scheme!="https" || u.Host!="releases.example" || !u.IsDefaultPort || u.UserInfo!="" || u.Query!="" || u.Fragment!="" || !u.AbsolutePath.StartsWith("/cometcrash/downloads/",StringComparison.Ordinal)) throw new InvalidDataException("Release URL is not an official download."); if(p.bytes<=0 || p.bytes>4294967296 || p.sha256==null || !System.Text.RegularExpressions.Regex.IsMatch(p.sha256,"^[a-fA-F0-9]{64}$")) throw new InvalidDataException("Invalid release checksum or size."); }
+  public static void ValidatePackage(Package p){ if(p==null)return; ParseVersion(p.version); Uri u; if(!Uri.TryCreate(p.url,UriKind.Absolute,out u) || u.Scheme!="https" || u.Host!="releases.example" || !u.IsDefaultPort || u.UserInfo!="" || u.Query!="" || u.Fragment!="" || !u.AbsolutePath.StartsWith("/cometcrash/downloads/",StringComparison.Ordinal)) throw new InvalidDataException("Release URL is not an official download."); if(p.bytes<=0 || p.bytes>4294967296 || p.sha256==null || !Regex.IsMatch(p.sha256,"^[a-fA-F0-9]{64}$")) throw new InvalidDataException("Invalid release checksum or size."); }
   private static HttpWebResponse Request(string url) {
    // This setting is process-wide and applies to every later request.
    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -70,7 +70,7 @@ namespace CometCrashLauncher {
    if(path!=Base+"downloads/latest.json" && path!=Base+"api/news") throw new ArgumentException("Unknown endpoint.");
    using(var r=Request(Origin+path)) using(var s=r.GetResponseStream()) using(var m=new MemoryStream()) { CopyBounded(s,m,1024*1024,null); return Encoding.UTF8.GetString(m.ToArray()); }
   }
-  public static long CopyBounded(System.IO.Stream from,System.IO.Stream to,long limit,Action<long> progress)
+  public static long CopyBounded(Stream from,Stream to,long limit,Action<long> progress)
   { var buf=new byte[64*1024]; long total=0; int n; while((n=from.Read(buf,0,buf.Length))>0){ total+=n; if(total>limit) throw new InvalidDataException("Download is larger than expected."); to.Write(buf,0,n); if(progress!=null)progress(total); } return total; }
   public static Manifest ReadManifest(string text) { var m = Json.Deserialize<Manifest>(text); if(m == null || m.schema != 1) throw new InvalidDataException("Unsupported release manifest."); ValidatePackage(m.launcher); ValidatePackage(m.runtime); return m; }
   /// <summary>
@@ -81,7 +81,7 @@ namespace CometCrashLauncher {
   /// The pattern admits only a single name of the form component-x.y.z-&lt;32 hex&gt;, so ActiveDir
   /// resolves directly under LauncherDir.
   /// </summary>
-  public static Activation Active(string component){ string p=Path.Combine(LauncherDir,component+".json"); if(!File.Exists(p)) return null; var a=Json.Deserialize<Activation>(File.ReadAllText(p)); if(a==null||!System.Text.RegularExpressions.Regex.IsMatch(a.directory??"", "^"+component+"-[0-9]+\\.[0-9]+\\.[0-9]+-[a-f0-9]{32}$")) throw new InvalidDataException("Invalid installed release record."); return a; }
+  public static Activation Active(string component){ string p=Path.Combine(LauncherDir,component+".json"); if(!File.Exists(p)) return null; var a=Json.Deserialize<Activation>(File.ReadAllText(p)); if(a==null||!Regex.IsMatch(a.directory??"", "^"+component+"-[0-9]+\\.[0-9]+\\.[0-9]+-[a-f0-9]{32}$")) throw new InvalidDataException("Invalid installed release record."); return a; }
   public static string ActiveDir(string component){ var a=Active(component); return a==null?null:Path.Combine(LauncherDir,a.directory); }
   /// <summary>
   /// With no activation record, the launcher reports its own built-in Version and the runtime
@@ -117,7 +117,7 @@ namespace CometCrashLauncher {
     if(total>16L*1024*1024*1024) throw new InvalidDataException("Release is too large.");
     // The trailing separator keeps a sibling such as "dest-other" from passing the prefix test.
     // Seen paths are compared case-insensitively to match Windows.
-    string root=Path.GetFullPath(dest)+Path.DirectorySeparatorChar; var seen=new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    string root=Path.GetFullPath(dest)+Path.DirectorySeparatorChar; var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     foreach(var entry in a.Entries) {
       string rel=entry.FullName.Replace('\\','/');
       // Rejects rooted entries, drive or stream colons, ".." segments and reserved device names.
@@ -193,13 +193,13 @@ namespace CometCrashLauncher {
   /// and each symbol is equally likely; bytes 248–255 are drawn again.
   /// </summary>
   public static string NewRoomCode() { var sb=new StringBuilder(); var b=new byte[1]; using(var rng=RandomNumberGenerator.Create()) while(sb.Length<6){ rng.GetBytes(b); if(b[0]<248) sb.Append(CodeAlphabet[b[0]%CodeAlphabet.Length]); } return sb.ToString(); }
-  public static bool ValidRoom(string code) { return code!=null && System.Text.RegularExpressions.Regex.IsMatch(code,"^[A-Z0-9]{6,8}$"); }
+  public static bool ValidRoom(string code) { return code!=null && Regex.IsMatch(code,"^[A-Z0-9]{6,8}$"); }
   private const string CodeAlphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
   /// <summary>
   /// The port defaults to 37530 and must be 1–65535. For example, "host" becomes "host:37530" and
   /// "host:0" is null.
   /// </summary>
-  public static string NormalizeServer(string text){ text=(text??"").Trim(); var m=System.Text.RegularExpressions.Regex.Match(text,@"^([A-Za-z0-9]([A-Za-z0-9\-.]{0,251}[A-Za-z0-9])?)(:([0-9]{1,5}))?$"); if(!m.Success) return null; int port=37530; if(m.Groups[4].Success && (!int.TryParse(m.Groups[4].Value,out port) || port<1 || port>65535)) return null; return m.Groups[1].Value+":"+port; }
+  public static string NormalizeServer(string text){ text=(text??"").Trim(); var m=Regex.Match(text,@"^([A-Za-z0-9]([A-Za-z0-9\-.]{0,251}[A-Za-z0-9])?)(:([0-9]{1,5}))?$"); if(!m.Success) return null; int port=37530; if(m.Groups[4].Success && (!int.TryParse(m.Groups[4].Value,out port) || port<1 || port>65535)) return null; return m.Groups[1].Value+":"+port; }
   /// <summary>
   /// The name is cut at 24 UTF-8 bytes, so a two-byte character like "é" fits 12 times. It is
   /// trimmed again in case the cut leaves trailing spaces.
@@ -208,13 +208,13 @@ namespace CometCrashLauncher {
   public static string DevFlash(Settings s) { if(!string.IsNullOrEmpty(s.firmware) && Directory.Exists(s.firmware)) return s.firmware; return Path.Combine(GameDir,"dev_flash"); }
  }
  public static class SessionSaves {
-  public static string Root { get { return System.IO.Path.Combine(Core.GameDir, "dev_hdd0", "home", "00000001", "savedata"); } }
+  public static string Root { get { return Path.Combine(Core.GameDir, "dev_hdd0", "home", "00000001", "savedata"); } }
   public static string Backup { get { return Root + ".online_backup"; } }
   /// <summary>
   /// The current savedata is deleted before the backup moves back. Returns null on success or when
   /// there is no backup, otherwise the error message.
   /// </summary>
-  public static string Restore() { try { if(!System.IO.Directory.Exists(Backup)) return null; if(System.IO.Directory.Exists(Root)) System.IO.Directory.Delete(Root, true); System.IO.Directory.Move(Backup, Root); return null; } catch(Exception ex) { return ex.Message; } }
+  public static string Restore() { try { if(!Directory.Exists(Backup)) return null; if(Directory.Exists(Root)) Directory.Delete(Root, true); Directory.Move(Backup, Root); return null; } catch(Exception ex) { return ex.Message; } }
  }
  public sealed class OnlineChoice { public bool Host; public string Room; public string Name; public string Server; public int Players; public bool Smooth; }
  public static class Program {
