@@ -136,8 +136,8 @@ namespace CometCrashLauncher {
 
     void RefreshState() {
       string runtime = Core.InstalledVersion("runtime");
-      // The version shown here is a literal, not the one read from disk.
-      version.Text = "Launcher v0.4.4" +
+      // The version shown here is this build's own, not the one read from disk.
+      version.Text = "Launcher v" + Core.Version +
         "   ·   Runtime " + (runtime == "0.0.0" ? "not installed" : "v" + runtime);
       version.ToolTip = Core.Root;
       // Play needs a ready game. Setup and update only need the launcher idle and no game running.
@@ -184,7 +184,7 @@ namespace CometCrashLauncher {
     async System.Threading.Tasks.Task LoadNews() {
       string text = null;
       await System.Threading.Tasks.Task.Run(() => {
-        try { text = Core.FormatNews(Core.FetchText("/cometcrash/api/news")); }
+        try { text = Core.FormatNews(Core.FetchText(Core.Base + "api/news")); }
         catch {
           // Offline or the server is down: the last saved news (or the placeholder) stays
         }
@@ -204,7 +204,7 @@ namespace CometCrashLauncher {
       Manifest m = null;
       Exception err = null;
       await System.Threading.Tasks.Task.Run(() => {
-        try { m = Core.ReadManifest(Core.FetchText("/cometcrash/downloads/latest.json")); }
+        try { m = Core.ReadManifest(Core.FetchText(Core.Base + "downloads/latest.json")); }
         catch (Exception e) { err = e; }
       });
       SetBusy(false, null);
