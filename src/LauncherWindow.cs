@@ -32,18 +32,18 @@ namespace CometCrashLauncher {
     public LauncherWindow() {
       // The layout lives in an embedded XAML resource. It is loaded as a throwaway window whose
       // look and content move over to this one.
-      Window dsg;
+      Window layout;
       using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Window.xaml"))
-        dsg = (Window)XamlReader.Load(s);
-      Title = dsg.Title;
-      Width = dsg.Width; Height = dsg.Height; MinWidth = dsg.MinWidth; MinHeight = dsg.MinHeight;
-      Background = dsg.Background; Foreground = dsg.Foreground; FontFamily = dsg.FontFamily;
+        layout = (Window)XamlReader.Load(s);
+      Title = layout.Title;
+      Width = layout.Width; Height = layout.Height; MinWidth = layout.MinWidth; MinHeight = layout.MinHeight;
+      Background = layout.Background; Foreground = layout.Foreground; FontFamily = layout.FontFamily;
       WindowStartupLocation = WindowStartupLocation.CenterScreen;
-      Resources = dsg.Resources;
+      Resources = layout.Resources;
       // Content is detached from the loaded window first, because a WPF element can have only one
       // logical parent.
-      var content = (UIElement)dsg.Content; dsg.Content = null; Content = content;
-      dsg.Close();
+      var content = (UIElement)layout.Content; layout.Content = null; Content = content;
+      layout.Close();
       // Returns null when a name is missing or has another type, so a renamed element in the XAML
       // fails later as a null reference.
       T Find<T>(string name) where T : class { return LogicalTreeHelper.FindLogicalNode(content, name) as T; }
