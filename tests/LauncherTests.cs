@@ -17,7 +17,7 @@ namespace CometCrashLauncher.Tests {
     public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
   }
 
-  public class JobTests : RootTest {
+  public class LauncherTests : RootTest {
     Dictionary<string, string> OwnFiles() {
       var inputs = new Dictionary<string, string>();
       foreach (var key in Core.InputKeys.Concat(new[] { "firmware" })) {
